@@ -71,7 +71,8 @@ namespace MotionControlCSDemo
             LPPCAN_SLAVECHANGECB cbSlaveChanged = new LPPCAN_SLAVECHANGECB(SlaveChangeCallback);
             LPPCAN_TRACECB cbTrace = new LPPCAN_TRACECB(TraceCallback);
             // These delegates are handed to native code, so they must stay reachable for as long
-            // as the port is open, or the callbacks can fail once they are collected.
+            // as the port is open, or the callbacks can fail once they are collected; the
+            // GC.KeepAlive calls at the end of Main keep them so.
             LPPCAN_TPDOCB cbTPDO = new LPPCAN_TPDOCB(TPDOCallback);          
             // 1、通过PCAN_Init连接硬件
             pcanResult = PCAN_Init(ADAPT_TYPE_T.GC_USBCAN_I, PCAN_TYPE_T.PMC007C6S, 1);
@@ -124,7 +125,7 @@ namespace MotionControlCSDemo
                 return;
             }
 
-            PCAN_GetGPIOValue(m_dwNodeID, ref m_dwGPIOValue);
+            pcanResult = PCAN_GetGPIOValue(m_dwNodeID, ref m_dwGPIOValue);
             if (PCANResult.PCAN_SUCCESS != pcanResult)
             {
                 Console.WriteLine("GetGPIOValue fail!");
@@ -136,15 +137,22 @@ namespace MotionControlCSDemo
             // the homing sequence against the external stop.
             if (0 != (m_dwGPIOValue & (0x80)))
             {
-                PCAN_SetExtStopTrigger(m_dwNodeID,0);
+                pcanResult = PCAN_SetExtStopTrigger(m_dwNodeID,0);
                 if ( PCANResult.PCAN_SUCCESS != pcanResult)
                 {
-                    Console.WriteLine("ClearExtStopFlag fail!");
+                    Console.WriteLine("SetExtStopTrigger fail!");
                     PCAN_ClosePort();
                     return;
                 }
 
-                PCAN_SetExtStopEnable(m_dwNodeID, 1);
+                pcanResult = PCAN_SetExtStopEnable(m_dwNodeID, 1);
+                if (PCANResult.PCAN_SUCCESS != pcanResult)
+                {
+                    Console.WriteLine("SetExtStopEnable fail!");
+                    PCAN_ClosePort();
+                    return;
+                }
+
                 pcanResult = PCAN_ClearExtStopFlag(m_dwNodeID, 1);
                 if (PCANResult.PCAN_SUCCESS != pcanResult)
                 {
@@ -163,6 +171,7 @@ namespace MotionControlCSDemo
 
                 // The homing move runs at the lower speed of 8000 and is expected to end at the
                 // external stop before covering the full 64000 steps.
+                m_eSlaveIdle.Reset();
                 pcanResult = PCAN_StartRelStep(m_dwNodeID, 64000);
                 if (PCANResult.PCAN_SUCCESS != pcanResult)
                 {
@@ -206,6 +215,7 @@ namespace MotionControlCSDemo
             }
 
             // 调用PCAN_StartRelStep设置目标位置
+            m_eSlaveIdle.Reset();
             if (PCANResult.PCAN_SUCCESS != PCAN_StartRelStep(m_dwNodeID, 64000))
             {
                 Console.WriteLine("PCAN_StartRelStep 64000 fail!\n");
@@ -213,10 +223,12 @@ namespace MotionControlCSDemo
                 return;
             }
 
-            m_eSlaveIdle.Reset();
             m_eSlaveIdle.WaitOne();
 
             PCAN_ClosePort();
+            GC.KeepAlive(cbSlaveChanged);
+            GC.KeepAlive(cbTrace);
+            GC.KeepAlive(cbTPDO);
         }
     }
 }

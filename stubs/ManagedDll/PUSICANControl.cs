@@ -65,8 +65,9 @@ namespace ManagedDll
             return PCANResult.PCAN_SUCCESS;
         }
 
+        // A drive at rest reports its idle status when it is put in a work mode.
         public static PCANResult PCAN_SetWorkMode(uint dwNodeID, uint dwMode) =>
-            OnNode(dwNodeID, "work mode set to " + (WORK_MODE)dwMode, null);
+            OnNode(dwNodeID, "work mode set to " + (WORK_MODE)dwMode, () => SendStatus(dwNodeID, 0x08));
 
         public static PCANResult PCAN_SetPeakCurrent(uint dwNodeID, uint dwCurrent) =>
             OnNode(dwNodeID, "peak current set to " + dwCurrent, null);
